@@ -31,9 +31,7 @@ namespace bravebex.com
             //得到1970年1月1号0:00的DateTime格式数据       
             DateTime dt_1 = new DateTime(1970, 1, 1, 0, 0, 0);
             TimeSpan toNow = vDate.Subtract(dt_1);
-            // Subtracts a fixed eight hours instead of using the local zone, so the result is a
-            // Unix time only when vDate is a local time in a UTC+8 zone.
-            return toNow.TotalSeconds - 8 * 3600;
+            return toNow.TotalSeconds - vTimeZone.GetUtcOffset(vDate).TotalSeconds;
 
         }
     }

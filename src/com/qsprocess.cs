@@ -150,7 +150,8 @@ namespace bravebex.com
                 plist.StartInfo = pSI;
                 plist.OutputDataReceived += new DataReceivedEventHandler(listFiles_OutputDataReceived);
                 plist.ErrorDataReceived += new DataReceivedEventHandler(process_ErrorDataReceived);
-                // Exited only fires when EnableRaisingEvents is true, which is not set here.
+                // Exited only fires when EnableRaisingEvents is true.
+                plist.EnableRaisingEvents = true;
                 plist.Exited += new EventHandler(process_Exited);
 
 

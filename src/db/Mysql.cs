@@ -101,9 +101,8 @@ namespace bravebex.db
         /// </summary>
         public void disconnect()
         {
-            // Does not reset connect_b, so a later query or execute still sees the instance as
-            // connected and uses the null connection, which lands in their catch blocks.
             if (!connect_b) return;
+            connect_b = false;
             clear();
             try
             {
@@ -196,9 +195,8 @@ namespace bravebex.db
                     return true;
                 }
 
-                // The result of query is not checked; on failure line returns null at once and an
-                // empty list is cached and reported as success.
-                query(sql);
+                if (!query(sql))
+                    return false;
 
                 object[] o = null;
                 while ((o = this.line())!= null)

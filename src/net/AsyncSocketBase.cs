@@ -38,8 +38,8 @@ namespace bravebex.net
                     endChars = new char[0]; 
                 }
                 // The odd-length and non-digit checks above do not return, so this still runs on
-                // any input of two or more characters and can throw on bad text. A value shorter
-                // than two characters leaves the empty array, making endStr empty.
+                // any input of two or more characters and can throw on bad text. An empty value
+                // keeps the current delimiter; a one-character value clears it, making endStr empty.
                 if (len > 1)
                 {
                     int arrLen = len / 2;
@@ -82,10 +82,9 @@ namespace bravebex.net
         protected AsySocketEventHandler onError;
         protected AsySocketEventHandler onSended;
 
-        protected char[] endChars = new char[0];
+        protected char[] endChars = "\r\n".ToCharArray();
         /// <summary>
-        /// Default delimiter used until EndChars is set; note endChars starts empty, so reading
-        /// EndChars before setting it returns "".
+        /// Default delimiter used until EndChars is set; EndChars then reads "1310".
         /// </summary>
         protected string endStr = "\r\n";
     }
@@ -178,8 +177,6 @@ namespace bravebex.net
         private void AcceptCallBack(IAsyncResult ar)
         {
             AsyncSocketClient client = new AsyncSocketClient();
-            // Reading EndChars here returns "" unless it was set on the server, and setting "" on
-            // the client gives an empty delimiter.
             client.EndChars = EndChars;
             try
             {

@@ -29,8 +29,8 @@ namespace bravebex.net
                         continue;
                     }
 
-                    // lastActiveTime and t both come from DateTimeToUTC, so the fixed offset
-                    // cancels and the difference is in seconds.
+                    // lastActiveTime and t both come from DateTimeToUTC, so the difference is in
+                    // seconds.
                     if (t - cc.lastActiveTime > 60)
                     {
                         try
