@@ -28,10 +28,11 @@ namespace bravebex.file
         {
             try
             {
+                DateTime now = DateTime.Now;
                 string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log");
                 Directory.CreateDirectory(dir);
-                File.AppendAllText(Path.Combine(dir, DateTime.Now.ToString("yyyyMMdd") + ".log"),
-                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + msg + "\r\n");
+                File.AppendAllText(Path.Combine(dir, now.ToString("yyyyMMdd") + ".log"),
+                    now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + msg + "\r\n");
             }
             catch { }
         }
