@@ -80,8 +80,9 @@ namespace bravebex.tests
         [Fact]
         public void openProcess_of_a_program_that_cannot_start_reports_through_OnMessage()
         {
+            // Matched by the path, so a late message from another test's process cannot pass it.
             qsprocess.openProcess(Path.Combine(dir, "no-such-program"), "", "");
-            Assert.NotEmpty(messages);
+            Assert.True(got(m => m.Contains(Path.Combine(dir, "no-such-program"))));
         }
 
         [Fact]
