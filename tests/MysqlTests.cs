@@ -70,6 +70,8 @@ namespace bravebex.tests
             Mysql refused = open("wrong-password");
             Assert.False(refused.connnect());
             Assert.Equal(MysqlErrorMsgType.数据库链接错误, refused.LastErrType);
+            Assert.False(refused.query("select 1"));
+            Assert.Equal(MysqlErrorMsgType.数据库链接错误, refused.LastErrType);
 
             string log = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log",
                 DateTime.Now.ToString("yyyyMMdd") + ".log"));

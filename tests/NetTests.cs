@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using bravebex.net;
 using Xunit;
 
@@ -81,18 +83,50 @@ namespace bravebex.tests
         }
 
         [Fact]
-        public void client_queues_sends_in_flight_and_sends_long_text_in_pieces()
+        public void client_queues_sends_in_flight_and_long_text_arrives_whole()
         {
             AsyncSocketClient client = connect(new List<string>());
-            string text = new string('x', 600);
+            // A surrogate pair at characters 511 and 512, where the text is cut into pieces.
+            string text = new string('x', 511) + "\U0001F600" + new string('y', 88);
             client.Send("first");
             client.Send(text);
             client.Send("last");
 
-            Assert.True(Wait.until(() => string.Concat(serverGot.ToArray()).Length == 609));
-            Assert.Equal("first" + text + "last", string.Concat(serverGot.ToArray()));
-            Assert.All(serverGot, s => Assert.True(s.Length <= 512));
+            Assert.True(Wait.until(() => serverGot.Contains("last")));
+            Assert.Equal(new[] { "first", text, "last" }, serverGot);
             client.close();
+            server.deinit();
+        }
+
+        [Fact]
+        public void server_keeps_a_message_whose_delimiter_or_character_is_split_across_reads()
+        {
+            byte[] data = Encoding.UTF8.GetBytes("abc\r\nde\u00e9f\r\n");
+            using (TcpClient peer = new TcpClient("127.0.0.1", server.Port))
+            {
+                peer.GetStream().Write(data, 0, 4);
+                Assert.True(Wait.until(() => serverGot.Count == 1));
+                peer.GetStream().Write(data, 4, 4);
+                Thread.Sleep(200);
+                peer.GetStream().Write(data, 8, 4);
+                Assert.True(Wait.until(() => serverGot.Count == 2));
+            }
+            Assert.Equal(new[] { "abc", "de\u00e9f" }, serverGot);
+            server.deinit();
+        }
+
+        [Fact]
+        public void client_opens_a_connection_to_an_IPv6_address()
+        {
+            TcpListener peer = new TcpListener(IPAddress.IPv6Loopback, 0);
+            peer.Start();
+            AsyncSocketClient client = new AsyncSocketClient();
+            client.Address = "::1";
+            client.Port = ((IPEndPoint)peer.LocalEndpoint).Port;
+            client.open();
+            Assert.True(client.Active);
+            client.close();
+            peer.Stop();
             server.deinit();
         }
     }

@@ -91,6 +91,8 @@ namespace bravebex.db
             catch (Exception e)
             {
                 bravebex.file.Log.write(e);
+                // Dropped so that query, which retries with connnect, keeps this error type.
+                connection = null;
                 LastErrType = MysqlErrorMsgType.数据库链接错误;
             }
             return connect_b;

@@ -37,10 +37,9 @@ namespace bravebex.net
                 {
                     endChars = new char[0]; 
                 }
-                // The odd-length and non-digit checks above do not return, so this still runs on
-                // any input of two or more characters and can throw on bad text. An empty value
-                // keeps the current delimiter; a one-character value clears it, making endStr empty.
-                if (len > 1)
+                // Odd-length or non-digit text clears the delimiter, making endStr empty; an empty
+                // value keeps the current delimiter.
+                else if (len > 1 && len % 2 == 0)
                 {
                     int arrLen = len / 2;
                     endChars = new char[arrLen];
@@ -106,7 +105,7 @@ namespace bravebex.net
             get { return port; }
             set
             {
-                if (value < 1 || value > 65536)
+                if (value < 1 || value > 65535)
                     throw new Exception("端口设置错误");
                 port = value;
             }
@@ -201,16 +200,12 @@ namespace bravebex.net
                 client.BeginAcceptData();
             }catch(Exception ex){
                 if (onError != null)
-                {
-                    // Only closes the failed client when an error handler exists; otherwise it
-                    // stays in the list.
                     onError("BeginAcceptData 155", ex.Message);
-                    try
-                    {
-                        client.close();
-                    }catch{}
-                    client = null;
-                }
+                try
+                {
+                    client.close();
+                }catch{}
+                client = null;
             }
 
             // The next accept is posted after every callback, even a failed one, to keep the
@@ -324,7 +319,7 @@ namespace bravebex.net
         {
             try
             {
-                mSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                mSocket = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 mSocket.NoDelay = true;
                 mSocket.Connect(address, port);
                 BeginAcceptData();
@@ -375,19 +370,21 @@ namespace bravebex.net
 
                 if (sendReady)
                 {
-                    // While idle, data over 512 characters is queued and sent in 512-character
-                    // chunks; each chunk gets endStr appended, so a long message reaches the peer
-                    // split into several delimited pieces.
+                    // While idle, data over 512 characters is queued with its endStr and sent in
+                    // chunks of up to 512 characters, never splitting a surrogate pair; only a
+                    // chunk that ends with SendData gets endStr appended.
                     if (SendData.Length > 512)
                     {
                         sb.Append(SendData);
+                        sb.Append(endStr);
                         SendData = "";
                     }
 
                     if (sb.Length > 512)
                     {
-                        sendmsg = sb.ToString(0, 512) + SendData;
-                        sb.Remove(0, 512);
+                        int n = char.IsHighSurrogate(sb[511]) ? 511 : 512;
+                        sendmsg = sb.ToString(0, n) + SendData;
+                        sb.Remove(0, n);
                     }
                     else if (sb.Length > 0)
                     {
@@ -402,7 +399,7 @@ namespace bravebex.net
                     if (sendmsg.Equals(""))
                         return;
 
-                    Byte[] data = System.Text.Encoding.UTF8.GetBytes(sendmsg + endStr);
+                    Byte[] data = System.Text.Encoding.UTF8.GetBytes(SendData.Equals("") ? sendmsg : sendmsg + endStr);
                     sendReady = false;
 
                     mSocket.BeginSend(data, 0, data.Length, SocketFlags.None, new AsyncCallback(SendCallBack), mSocket);
@@ -441,14 +438,18 @@ namespace bravebex.net
                 else
                 {
                     mSocket.EndSend(ar);
-                    // sendReady must be true before Send("") below or the queued data would only
-                    // be appended again.
-                    sendReady = true;
                     string tsendmsg = sendmsg;
-
-                    if (sb.Length > 0)
+                    // Locked like Send, so a Send on another thread cannot queue data after the
+                    // check below. sendReady must be true before Send("") below or the queued data
+                    // would only be appended again.
+                    lock (this)
                     {
-                        Send("");
+                        sendReady = true;
+
+                        if (sb.Length > 0)
+                        {
+                            Send("");
+                        }
                     }
                     if(onSended != null)
                         onSended(mID, tsendmsg);
@@ -507,7 +508,8 @@ namespace bravebex.net
                 lastActiveTime = Fun.DateTimeToUTC(DateTime.Now);
                 if (tt > 0)
                 {
-                    so.sb.Append(Encoding.UTF8.GetString(so.buffer, 0, tt));
+                    char[] chars = new char[StateObject.BufferSize + 1];
+                    so.sb.Append(chars, 0, so.decoder.GetChars(so.buffer, 0, tt, chars, 0));
                     // Splits on any single delimiter character, not on the whole sequence, and
                     // drops empty pieces; with "\r\n", "a\r\nb" gives "a" and "b", and a message
                     // cannot contain either character.
@@ -517,9 +519,9 @@ namespace bravebex.net
                         if (ss.Length == 1)
                         {
                             string s = ss[0];
-                            // A lone piece as long as the buffer means no delimiter arrived yet,
-                            // so it is kept until the next read, up to 102,400 characters.
-                            if (s.Length == so.sb.Length)
+                            // A buffer that does not end on a delimiter character holds an
+                            // unfinished message, kept until the next read, up to 102,400 characters.
+                            if (endStr.IndexOf(so.sb[so.sb.Length - 1]) < 0)
                             {
                                 if (so.sb.Length > 1024 * 100)
                                 {
@@ -583,7 +585,7 @@ namespace bravebex.net
             get { return port; }
             set
             {
-                if (value < 1 || value > 65536)
+                if (value < 1 || value > 65535)
                     throw (new Exception("端口设置错误"));
                 port = value;
             }
@@ -648,8 +650,8 @@ namespace bravebex.net
     }
 
     /// <summary>
-    /// Per-receive state: a 1024-byte read buffer and the text not yet ended by a delimiter. UTF-8
-    /// characters split across two reads are decoded separately.
+    /// Per-receive state: a 1024-byte read buffer, the text not yet ended by a delimiter, and a
+    /// decoder that carries a UTF-8 character split across two reads over to the next.
     /// </summary>
     class StateObject
     {
@@ -657,6 +659,7 @@ namespace bravebex.net
         public const int BufferSize = 1024;
         public byte[] buffer = new byte[BufferSize];
         public StringBuilder sb = new StringBuilder();
+        public Decoder decoder = Encoding.UTF8.GetDecoder();
     }
 
 

@@ -19,6 +19,8 @@ namespace bravebex.net
             try
             {
                 double t = Fun.DateTimeToUTC(DateTime.Now);
+                // Locked like add: an ArrayList cannot take a removal and an add at once.
+                lock (ccl)
                 for (int i = ccl.Count - 1; i >= 0; i--)
                 {
                     AsyncSocketClient cc = (AsyncSocketClient)ccl[i];
@@ -61,6 +63,7 @@ namespace bravebex.net
         /// </summary>
         public void closeall()
         {
+            lock (ccl)
             for (int i = 0; i < ccl.Count; i++)
             {
                 try
