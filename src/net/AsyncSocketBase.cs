@@ -508,8 +508,7 @@ namespace bravebex.net
                 lastActiveTime = Fun.DateTimeToUTC(DateTime.Now);
                 if (tt > 0)
                 {
-                    char[] chars = new char[StateObject.BufferSize + 1];
-                    so.sb.Append(chars, 0, so.decoder.GetChars(so.buffer, 0, tt, chars, 0));
+                    so.sb.Append(so.chars, 0, so.decoder.GetChars(so.buffer, 0, tt, so.chars, 0));
                     // Splits on any single delimiter character, not on the whole sequence, and
                     // drops empty pieces; with "\r\n", "a\r\nb" gives "a" and "b", and a message
                     // cannot contain either character.
@@ -660,6 +659,7 @@ namespace bravebex.net
         public byte[] buffer = new byte[BufferSize];
         public StringBuilder sb = new StringBuilder();
         public Decoder decoder = Encoding.UTF8.GetDecoder();
+        public char[] chars = new char[BufferSize + 1];
     }
 
 
