@@ -515,12 +515,13 @@ namespace bravebex.net
                     string[] ss = so.sb.ToString().Split(endStr.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                     if (ss.Length > 0)
                     {
+                        // A buffer that does not end on a delimiter character ends in an unfinished
+                        // message, kept until the next read, up to 102,400 characters.
+                        bool lastComplete = endStr.IndexOf(so.sb[so.sb.Length - 1]) >= 0;
                         if (ss.Length == 1)
                         {
                             string s = ss[0];
-                            // A buffer that does not end on a delimiter character holds an
-                            // unfinished message, kept until the next read, up to 102,400 characters.
-                            if (endStr.IndexOf(so.sb[so.sb.Length - 1]) < 0)
+                            if (!lastComplete)
                             {
                                 if (so.sb.Length > 1024 * 100)
                                 {
@@ -537,7 +538,6 @@ namespace bravebex.net
                         {
                             // Several pieces: all but the last are complete; the last is kept only
                             // when the buffer did not end on a delimiter character.
-                            bool lastComplete = endStr.IndexOf(so.sb[so.sb.Length - 1]) >= 0;
                             so.sb.Length = 0;
                             for (int i = 0; i < ss.Length - 1; i++)
                             {
