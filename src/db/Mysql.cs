@@ -1,14 +1,11 @@
 using System;
 using System.Collections;
-using System.Linq;
 using System.Data;
-using System.Windows.Forms;
 using MySql.Data.MySqlClient;
 
 using bravebex.file;
 using bravebex.security;
 using bravebex.MemcacheClient;
-using System.Data.SqlClient;
 
 namespace bravebex.db
 {
