@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Collections;
-using bravebex.security;
 
 /*
 * qsprocess.cs
@@ -26,7 +25,7 @@ namespace bravebex.com
         public delegate void QsControlInfoEventHandler(string EventMessage);
 
         /// <summary>
-        /// 事件捕获 suit 外部进程输出
+        /// 事件捕获外部进程输出
         /// </summary>
         public static event QsControlInfoEventHandler OnMessage { add { onMessage += value; } remove { onMessage -= value; } }
 
@@ -64,8 +63,8 @@ namespace bravebex.com
 
                 result = replacestr(result, oldstr, newstr);
 
-                FileInfo objFile2 = new FileInfo(destfile);
-                StreamWriter loOutStream = objFile2.CreateText();
+                FileInfo objFile = new FileInfo(destfile);
+                StreamWriter loOutStream = objFile.CreateText();
                 loOutStream.Write(result);
                 loOutStream.Close();
 
@@ -146,20 +145,20 @@ namespace bravebex.com
                 // Redirecting output requires UseShellExecute to be false.
                 pSI.UseShellExecute = false;
 
-                Process plist = new Process();
-                plist.StartInfo = pSI;
-                plist.OutputDataReceived += new DataReceivedEventHandler(listFiles_OutputDataReceived);
-                plist.ErrorDataReceived += new DataReceivedEventHandler(process_ErrorDataReceived);
+                Process process = new Process();
+                process.StartInfo = pSI;
+                process.OutputDataReceived += new DataReceivedEventHandler(process_OutputDataReceived);
+                process.ErrorDataReceived += new DataReceivedEventHandler(process_ErrorDataReceived);
                 // Exited only fires when EnableRaisingEvents is true.
-                plist.EnableRaisingEvents = true;
-                plist.Exited += new EventHandler(process_Exited);
+                process.EnableRaisingEvents = true;
+                process.Exited += new EventHandler(process_Exited);
 
 
-                plist.Start();
+                process.Start();
                 // Asynchronous reads must start after Start, or the process can block on a full
                 // output pipe.
-                plist.BeginOutputReadLine();
-                plist.BeginErrorReadLine();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
 
             }
             catch (Exception ex)
@@ -195,7 +194,7 @@ namespace bravebex.com
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        static void listFiles_OutputDataReceived(object sender, DataReceivedEventArgs e)
+        static void process_OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
             Process p = (Process)sender;
             if (onMessage != null)
@@ -213,7 +212,6 @@ namespace bravebex.com
         /// </summary>
         public static void killProcess(string processName)
         {
-            Process currentProcess = new Process();
             try
             {
                 foreach (Process item in Process.GetProcessesByName(processName))
@@ -238,7 +236,6 @@ namespace bravebex.com
         /// </summary>
         public static bool checkProcess(string processName)
         {
-            Process currentProcess = new Process();
             try
             {
 
