@@ -78,7 +78,6 @@ namespace bravebex.db
             // when a statement fails and resets connect_b.
             if (connect_b) return true;
             clear();
-            connection = null;
             connection = new MySqlConnection(connBuilder.ConnectionString);
             try
             {
@@ -87,7 +86,7 @@ namespace bravebex.db
             }
             catch (Exception e)
             {
-                bravebex.file.Log.write(e);
+                Log.write(e);
                 // Dropped so that query, which retries with connnect, keeps this error type.
                 connection = null;
                 LastErrType = MysqlErrorMsgType.数据库链接错误;
@@ -156,7 +155,7 @@ namespace bravebex.db
                         catch { }
                         connection = null;
                     }
-                    bravebex.file.Log.write(e);
+                    Log.write(e);
                     connect_b = false;
                     return false;
 
@@ -179,7 +178,7 @@ namespace bravebex.db
             memlist.Clear();
             if (!MemcachedClient.Exists("qslib"))
             {
-                bravebex.file.Log.write("qslib.dll MemCache没有找到qslib实例，请先初始化该实例");
+                Log.write("qslib.dll MemCache没有找到qslib实例，请先初始化该实例");
                 return query(sql);
             }
             MemcachedClient mem = MemcachedClient.GetInstance("qslib");
@@ -202,9 +201,7 @@ namespace bravebex.db
                 {
                     memlist.Add(o);
                 }
-                // time is in seconds; TimeSpan counts 100 ns ticks, so 60 becomes 60 * 1000 *
-                // 10000 = 600,000,000 ticks, one minute.
-                if (!mem.Set("qslib" + Security.md5(sql), memlist, new TimeSpan((Int64)time * 1000 * 10000)))
+                if (!mem.Set("qslib" + Security.md5(sql), memlist, new TimeSpan(time * TimeSpan.TicksPerSecond)))
                 {
                     Log.write("query_memcache set error: ", LogType.数据库错误);
                 }
@@ -215,7 +212,6 @@ namespace bravebex.db
             }
             catch (Exception e)
             {
-                mem = null;
                 Log.write("query_memcache error: " + e.ToString(), LogType.数据库错误);
                 return false;
             }
@@ -256,7 +252,7 @@ namespace bravebex.db
                     }
                     catch { }
                     connection = null;
-                    bravebex.file.Log.write(e);
+                    Log.write(e);
                     connect_b = false;
                     LastErrType = MysqlErrorMsgType.其他错误;
                     return 0;
@@ -279,7 +275,6 @@ namespace bravebex.db
             {
                 if (memlistindex < memlist.Count)
                 {
-                    sp = null;
                     sp = (object[])memlist[memlistindex];
                     memlistindex++;
 
@@ -302,7 +297,7 @@ namespace bravebex.db
             }
             // A row with zero columns is treated like the end of the result.
             if (fieldCount > 0)
-                return ((object[])values);
+                return values;
             else
                 return null;
         }
