@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Text;
 using System.Net.Sockets;
-using System.IO;
 using System.Net;
 using System.Text.RegularExpressions;
 using bravebex.com;
@@ -59,9 +57,9 @@ namespace bravebex.net
                     byte cc = (byte)endChars[i];
                     if (cc < 10)
                     {
-                        rt += "0" + ((byte)endChars[i]).ToString();
+                        rt += "0" + cc.ToString();
                     }else
-                       rt +=((byte)endChars[i]).ToString();
+                       rt += cc.ToString();
                 }
                 return rt;
             }
@@ -115,7 +113,7 @@ namespace bravebex.net
         {
             get
             {
-                return mSocket == null ? false : true;
+                return mSocket != null;
             }
         }
 
@@ -143,7 +141,7 @@ namespace bravebex.net
             {
                 try
                 {
-                    mSocket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+                    mSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     IPEndPoint ipep = new IPEndPoint(IPAddress.Any, port);
                     mSocket.Bind(ipep);
                     mSocket.Listen(backlog);
@@ -205,7 +203,6 @@ namespace bravebex.net
                 {
                     client.close();
                 }catch{}
-                client = null;
             }
 
             // The next accept is posted after every callback, even a failed one, to keep the
@@ -498,7 +495,7 @@ namespace bravebex.net
             try
             {
                 StateObject so = ar.AsyncState as StateObject;
-                int tt = mSocket.EndReceive(ar);
+                int bytesRead = mSocket.EndReceive(ar);
 
                 if (onReaded == null)
                 {
@@ -506,9 +503,9 @@ namespace bravebex.net
                     return;
                 }
                 lastActiveTime = Fun.DateTimeToUTC(DateTime.Now);
-                if (tt > 0)
+                if (bytesRead > 0)
                 {
-                    so.sb.Append(so.chars, 0, so.decoder.GetChars(so.buffer, 0, tt, so.chars, 0));
+                    so.sb.Append(so.chars, 0, so.decoder.GetChars(so.buffer, 0, bytesRead, so.chars, 0));
                     // Splits on any single delimiter character, not on the whole sequence, and
                     // drops empty pieces; with "\r\n", "a\r\nb" gives "a" and "b", and a message
                     // cannot contain either character.
@@ -585,7 +582,7 @@ namespace bravebex.net
             set
             {
                 if (value < 1 || value > 65535)
-                    throw (new Exception("端口设置错误"));
+                    throw new Exception("端口设置错误");
                 port = value;
             }
         }
@@ -611,7 +608,7 @@ namespace bravebex.net
         {
             get
             {
-                return mSocket == null ? false : true;
+                return mSocket != null;
             }
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using bravebex.net;
 using bravebex.com;
 
 namespace bravebex.net
