@@ -26,18 +26,14 @@ namespace bravebex.net
             set
             {
                 int len = value.Length;
-                if (len % 2 != 0)
-                { 
-                    endChars = new char[0];
-                }
                 Regex regex = new Regex(@"^\d*$");
-                if (regex.IsMatch(value) == false)
+                // Odd-length or non-digit text clears the delimiter, making endStr empty; an empty
+                // value keeps the current delimiter.
+                if (len % 2 != 0 || regex.IsMatch(value) == false)
                 {
                     endChars = new char[0]; 
                 }
-                // Odd-length or non-digit text clears the delimiter, making endStr empty; an empty
-                // value keeps the current delimiter.
-                else if (len > 1 && len % 2 == 0)
+                else if (len > 1)
                 {
                     int arrLen = len / 2;
                     endChars = new char[arrLen];
